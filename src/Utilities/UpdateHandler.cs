@@ -25,6 +25,8 @@ namespace ZenveNo.Updater.Utilities
         private readonly string updateFileName;
         private readonly string updateFilePrefix = "MainAppUpdate.zip";
 
+        public static string UpdateServer => Environment.GetEnvironmentVariable("ZENVENO_UPDATE_SERVER") ?? "https://optimizer.example";
+
         public UpdateHandler(IProgressReporter progressReporter, IStatusUpdater statusUpdater)
         {
             this.progressReporter = progressReporter;
@@ -36,7 +38,7 @@ namespace ZenveNo.Updater.Utilities
         {
             try
             {
-                var versionInfo = await VersionInfo.FromJsonFileAsync("https://optimizer.example/downloads/pro/ProVersion.json");
+                var versionInfo = await VersionInfo.FromJsonFileAsync(UpdateServer + "/downloads/pro/ProVersion.json");
                 var appDirectory = AppContext.BaseDirectory;
                 var mainAppPath = Path.Combine(appDirectory, "ZenveNo.exe");
 
@@ -74,7 +76,7 @@ namespace ZenveNo.Updater.Utilities
         {
             try
             {
-                var versionInfo = await VersionInfo.FromJsonFileAsync("https://optimizer.example/downloads/pro/ProVersion.json");
+                var versionInfo = await VersionInfo.FromJsonFileAsync(UpdateServer + "/downloads/pro/ProVersion.json");
                 var downloadUrl = versionInfo.MainAppDownloadUrl;
                 var appDirectory = AppContext.BaseDirectory;
                 Logger.Log("App directory: " + appDirectory);

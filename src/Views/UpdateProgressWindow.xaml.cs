@@ -69,7 +69,7 @@ namespace ZenveNo.Updater.Views
         {
             var psi = new ProcessStartInfo
             {
-                FileName = "https://optimizer.example/release-notes.php",
+                FileName = UpdateHandler.UpdateServer + "/release-notes.php",
                 UseShellExecute = true
             };
             Process.Start(psi);
