@@ -7,8 +7,9 @@ using System.Text.Json;
 
 var releaseFolder = Path.GetFullPath(args[0]);
 var version = FileVersionInfo.GetVersionInfo(Path.Combine(releaseFolder, "ZenveNo.exe")).FileVersion;
-var zip = new MemoryStream();
-ZipFile.CreateFromDirectory(releaseFolder, zip);
+var zipStream = new MemoryStream();
+ZipFile.CreateFromDirectory(releaseFolder, zipStream);
+var zip = zipStream.ToArray();
 
 var app = WebApplication.Create(args[1..]);
 
@@ -18,7 +19,7 @@ app.MapGet("/downloads/pro/ProVersion.json", (HttpRequest request) => Results.Js
     MainAppDownloadUrl = $"{request.Scheme}://{request.Host}/downloads/pro/MainApp.zip",
 }, new JsonSerializerOptions()));
 
-app.MapGet("/downloads/pro/MainApp.zip", () => Results.File(zip.ToArray(), "application/zip"));
+app.MapGet("/downloads/pro/MainApp.zip", () => Results.File(zip, "application/zip"));
 
 app.MapGet("/release-notes.php", () => Results.Content(
     $"<html><body><h1>ZenveNo {version}</h1><p>Release notes of version {version}.</p></body></html>", "text/html"));
