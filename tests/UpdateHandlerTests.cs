@@ -98,8 +98,9 @@ namespace ZenveNo.Updater.Tests
             var releaseFolder = Directory.CreateTempSubdirectory().FullName;
             var started = Path.Combine(AppDirectory, "started.txt");
             File.Delete(started);
-            File.WriteAllText(Path.Combine(releaseFolder, "ZenveNo.exe"), "#!/bin/sh\necho 2.0 > \"$(dirname \"$0\")/started.txt\"\n");
-            File.SetUnixFileMode(Path.Combine(releaseFolder, "ZenveNo.exe"), (UnixFileMode)Convert.ToInt32("755", 8));
+            var newMainApp = Path.Combine(releaseFolder, "ZenveNo.exe");
+            File.WriteAllText(newMainApp, "#!/bin/sh\necho 2.0 > \"$(dirname \"$0\")/started.txt\"\n");
+            File.SetUnixFileMode(newMainApp, (UnixFileMode)Convert.ToInt32("755", 8));
             Directory.CreateDirectory(Path.Combine(releaseFolder, "Languages"));
             File.WriteAllText(Path.Combine(releaseFolder, "Languages", "en.txt"), releaseFolder);
             var zip = new MemoryStream();
