@@ -131,6 +131,17 @@ namespace ZenveNo.Updater.Tests
                 Thread.Sleep(100);
             }
             Assert.Equal("2.0", File.ReadAllText(started).Trim());
+
+            // A file that is locked in the app's folder fails the install: it is not reported done, nor is the main app started.
+            statuses.Clear();
+            Application.Current.ShutdownRequested = false;
+            using (File.Open(Path.Combine(AppDirectory, "Languages", "en.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                await new UpdateHandler(this, this).HandleUpdateAsync();
+            }
+
+            Assert.StartsWith("Update access failed: ", Assert.Single(statuses));
+            Assert.False(Application.Current.ShutdownRequested);
         }
 
         [Fact]

@@ -116,6 +116,7 @@ namespace ZenveNo.Updater.Utilities
         {
             using var httpClient = new HttpClient();
             var response = await httpClient.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
+            response.EnsureSuccessStatusCode();
 
             using var downloadStream = await response.Content.ReadAsStreamAsync();
             using var fileStream = File.Create(updateFilePath);
@@ -283,10 +284,12 @@ namespace ZenveNo.Updater.Utilities
                     catch (IOException ex)
                     {
                         Logger.Log("Failed to copy file: " + ex.Message);
+                        throw;
                     }
                     catch (Exception ex)
                     {
                         Logger.Log("An error occurred while replacing files: " + ex.Message);
+                        throw;
                     }
                 }
             });

@@ -42,6 +42,12 @@ namespace ZenveNo.Updater.Views
                 StartMainAppButton.IsEnabled = true;
                 StartMainAppButton.Style = (Style)FindResource("SuccessButtonStyle");
             }
+            else if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "ZenveNo.exe")))
+            {
+                UpdateStatus("Main app not found.");
+                StartMainAppButton.IsEnabled = false;
+                StartMainAppButton.Style = (Style)FindResource("ErrorButtonStyle");
+            }
             else
             {
                 var appDirectory = AppContext.BaseDirectory;
